@@ -50,6 +50,7 @@ namespace PelvaRa
              * Return value: 
              *  0: Receive data successfully
              *  -1: Response has receive failure, a failure code can output by errorCode variable
+             *      (or the receive threw: errorCode is then its socket error code, else 0)
              *  -2: Receive buffer Timeout
              *  
              *  
@@ -103,6 +104,9 @@ namespace PelvaRa
                     }
                 }catch(Exception ex) {
                     MessageBox.Show(ex.ToString());
+                    errorCode = (uint)((ex as SocketException)?.ErrorCode ?? 0);
+                    rt_val = -1;
+                    break;
                 }
                           
 
