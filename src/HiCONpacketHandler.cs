@@ -89,7 +89,7 @@ namespace PelvaRa
                             _struct = ByteArrayToStructure<T>(res);
                             // On success errorCode carries the last byte of the sender's IPv4
                             // address rather than an error code.
-                            errorCode = (uint)( (IPEndPoint)ep ).Address.GetAddressBytes()[3];
+                            errorCode = ((IPEndPoint)ep).Address.GetAddressBytes()[3];
                             rt_val = 0x00;
                                         
                             break;
